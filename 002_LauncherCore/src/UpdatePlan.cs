@@ -1,0 +1,8 @@
+namespace Launcher.Core;
+
+/// <summary>
+/// The resolved update work for one manifest: the files to download and their total size.
+/// </summary>
+public sealed record UpdatePlan(
+    IReadOnlyList<SignedReleaseUpdater.ManifestFile> FilesToDownload,
+    long TotalBytes);
