@@ -125,8 +125,8 @@ public partial class MainWindow : Window
     // --- Integrity gate before launch ---
     private async Task<ClientIntegrity.Report?> CheckProtectionAsync()
     {
-        RepairLog.Line($"CheckProtection: verifying files against {GameConfig.RepositoryUrl}");
-        var report = await ClientIntegrity.VerifyAsync(ClientRepairUrl(), f => RepairLog.Line($"verify: {f}"));
+        RepairLog.Line("CheckProtection: verifying files against the signed reference");
+        var report = await RunIntegrityCheckAsync();
         // Logs -1 as the mismatch count when the check returned no report.
         RepairLog.Line($"CheckProtection: ok={report?.Ok} mismatches={report?.Mismatches.Count ?? -1}");
         return report;

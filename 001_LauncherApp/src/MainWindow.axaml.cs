@@ -20,6 +20,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Microsoft.Win32;
 using Launcher.Core;
+using Path = System.IO.Path;
 
 namespace Launcher.App;
 
@@ -161,8 +162,8 @@ public partial class MainWindow : Window
                 SetText("MetricsText", Localization.T("M_Metrics", ClientVersion(clientDir), appVer));
                 SetText("ClientVersionInfo", Localization.T("L_Client") + " · " + ClientVersion(clientDir));
                 var s = this.FindControl<TextBlock>("LauncherStatusText");
-                // res[8..] drops the eight characters of "UPDATED:", so "UPDATED:1.5.0" passes
-                // "1.5.0" as the new version.
+                // res[8..] drops the eight characters of "UPDATED:", so "UPDATED:3" passes 3 as
+                // the file count.
                 if (s != null) s.Text = res == "UP_TO_DATE" ? Localization.T("M_UpToDate", appVer)
                     : res.StartsWith("UPDATED:") ? Localization.T("M_Updated", appVer, res[8..])
                     : "Launcher v" + appVer + " · " + res;
