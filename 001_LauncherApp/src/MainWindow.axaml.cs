@@ -105,19 +105,19 @@ public partial class MainWindow : Window
             Environment.GetEnvironmentVariable("DALNEMEX_MANIFEST_URL"));
         try
         {
-            // Shows the checking message before any file or network work starts.
+            // A self-update folder from the environment takes precedence over the located client
+            // folder; with neither, the method returns early and the status line keeps the
+            // no-client message.
+            string? clientDir = Environment.GetEnvironmentVariable("DALNEMEX_SELF_UPDATE_DIR")
+                                ?? FindClientDir();
+            if (clientDir == null) return;
+            // Shows the checking message before any version file or network work starts.
             Dispatcher.UIThread.Post(() =>
             {
                 var s = this.FindControl<TextBlock>("LauncherStatusText");
                 if (s != null) s.Text = Localization.T("M_CheckingUpdates");
             });
             string appVer = AppVersion;
-            // A self-update folder from the environment takes precedence over the located client
-            // folder; with neither, the method returns early and the status line keeps the
-            // checking message.
-            string? clientDir = Environment.GetEnvironmentVariable("DALNEMEX_SELF_UPDATE_DIR")
-                                ?? FindClientDir();
-            if (clientDir == null) return;
             string vf = Path.Combine(clientDir, "version.txt");
             // The current version comes from that folder's version.txt, falling back to the
             // launcher's own version when the file is absent.
