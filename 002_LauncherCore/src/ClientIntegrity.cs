@@ -51,7 +51,7 @@ public static class ClientIntegrity
                 payload = JsonSerializer.Deserialize<SignedReleaseUpdater.ManifestPayload>(
                     Encoding.UTF8.GetString(Convert.FromBase64String(env.payload)));
         }
-        catch { payload = null; }
+        catch { }
         if (payload == null)
             return new Report(false, true, 0, new[] { ReferenceFileName });
 
@@ -71,7 +71,7 @@ public static class ClientIntegrity
                 checkedCount++;
                 if (!same) mismatches.Add(f.path);
             }
-            catch (Exception ex) when ((ex is IOException or UnauthorizedAccessException) && IsOptional(f.path))
+            catch (Exception ex) when (SignedReleaseUpdater.IsFileRefusal(ex) && IsOptional(f.path))
             {
                 // Optional companion the OS refuses to open (locked by AV, denied): not a change.
             }

@@ -393,7 +393,7 @@ public static class SignedReleaseUpdater
 
     /// <summary>Per-file refusal from the OS (sharing violation, antivirus lock, denied ACL) rather
     /// than a deployment fault; tolerated for optional companion files.</summary>
-    private static bool IsFileRefusal(Exception ex) => ex is IOException or UnauthorizedAccessException;
+    internal static bool IsFileRefusal(Exception ex) => ex is IOException or UnauthorizedAccessException;
 
     public static bool IsAllowedDownloadUrl(string url)
     {
