@@ -23,7 +23,7 @@ public sealed record FpsPreference(int Target, bool Show)
                 else if (parts[0].Trim() == "Show") show = parts[1].Trim() == "1";
             }
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        catch (Exception ex) when (SignedReleaseUpdater.IsFileRefusal(ex)) { }
         return new FpsPreference(target, show);
     }
 
