@@ -184,16 +184,25 @@ public static class SignedReleaseUpdater
         {
             var clientRoot = Path.GetFullPath(clientDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // Only processes named main whose executable lies under this client directory count; a
-            // process whose module path cannot be read is ignored.
-            foreach (var proc in System.Diagnostics.Process.GetProcessesByName("main"))
+            // process whose module path cannot be read is ignored. Every process object is disposed
+            // afterwards, the early return included.
+            var procs = System.Diagnostics.Process.GetProcessesByName("main");
+            try
             {
-                try
+                foreach (var proc in procs)
                 {
-                    var exe = proc.MainModule?.FileName;
-                    if (!string.IsNullOrEmpty(exe) && exe.StartsWith(clientRoot, StringComparison.OrdinalIgnoreCase))
-                        return "ERR_GAME_RUNNING";
+                    try
+                    {
+                        var exe = proc.MainModule?.FileName;
+                        if (!string.IsNullOrEmpty(exe) && exe.StartsWith(clientRoot, StringComparison.OrdinalIgnoreCase))
+                            return "ERR_GAME_RUNNING";
+                    }
+                    catch { }
                 }
-                catch { }
+            }
+            finally
+            {
+                foreach (var proc in procs) proc.Dispose();
             }
         }
 
