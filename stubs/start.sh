@@ -11,6 +11,6 @@ python3 -m http.server 8765 --bind 127.0.0.1 --directory "$here/portal" >/dev/nu
 portal=$!
 trap 'kill $portal' EXIT
 echo "client folder: $client"
-run=(dotnet run --project "$here/../001_LauncherApp")
+run=(dotnet run --project "$here/../Launcher.App")
 [ -n "${DISPLAY:-}" ] || run=(xvfb-run -a "${run[@]}")
 DALNEMEX_LP_URL=http://127.0.0.1:8765 DALNEMEX_CLIENT_DIR=$client "${run[@]}"
