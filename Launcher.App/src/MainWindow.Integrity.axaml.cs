@@ -4,11 +4,8 @@
  * report gives blocked, verified with a count, or not configured.
  */
 using System;
-using System.Net.Http;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Layout;
-using Avalonia.Media;
 using Launcher.Core;
 
 namespace Launcher.App;

@@ -3,8 +3,6 @@
  * or EstimateRemaining from any thread; speed is the byte difference between the oldest and newest
  * retained samples divided by their time gap.
  */
-using System.Threading;
-
 namespace Launcher.Core;
 
 /// <summary>
