@@ -67,7 +67,7 @@ public partial class MainWindow : Window
             }
 
             Localization.Apply(lang);
-            LoadBootstrapAsync();
+            _ = LoadBootstrapAsync();
             // Without a client folder only the registry and the language are updated, and the
             // status reports that only preferences were saved.
             string? clientDir = FindClientDir();
