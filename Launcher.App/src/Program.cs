@@ -30,20 +30,20 @@ internal static class Program
         // an und schreibt das Ergebnis in "_last_update_result.txt".
         if (args.Length >= 3 && args[0] == "--run-update")
         {
-            var inst = args[1];
-            var mUrl = args[2];
-            var vFile = Path.Combine(inst, "version.txt");
+            var installDir = args[1];
+            var manifestUrl = args[2];
+            var versionFile = Path.Combine(installDir, "version.txt");
             // Without version.txt the installation counts as 1.0.0, and surrounding whitespace in
             // the file is trimmed.
-            var cur = File.Exists(vFile) ? File.ReadAllText(vFile).Trim() : "1.0.0";
+            var currentVersion = File.Exists(versionFile) ? File.ReadAllText(versionFile).Trim() : "1.0.0";
             try
             {
                 // The 10-second timeout bounds the download, which blocks synchronously because no
                 // UI runs in this mode.
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-                var manifest = http.GetStringAsync(mUrl).GetAwaiter().GetResult();
-                var result = SignedReleaseUpdater.ApplySignedManifest(inst, manifest, EmbeddedPublicKeyXml, cur);
-                File.WriteAllText(Path.Combine(inst, "_last_update_result.txt"), result);
+                var manifest = http.GetStringAsync(manifestUrl).GetAwaiter().GetResult();
+                var result = SignedReleaseUpdater.ApplySignedManifest(installDir, manifest, EmbeddedPublicKeyXml, currentVersion);
+                File.WriteAllText(Path.Combine(installDir, "_last_update_result.txt"), result);
                 // Only results beginning with ERR_ give exit code 1; every other result string
                 // exits 0.
                 return result.StartsWith("ERR_") ? 1 : 0;
@@ -52,7 +52,7 @@ internal static class Program
             {
                 // Fehler im --run-update-Stub: Client bleibt unveraendert, Ergebnis wird als
                 // OFFLINE_SAFE protokolliert.
-                File.WriteAllText(Path.Combine(inst, "_last_update_result.txt"), "OFFLINE_SAFE:" + ex.GetType().Name);
+                File.WriteAllText(Path.Combine(installDir, "_last_update_result.txt"), "OFFLINE_SAFE:" + ex.GetType().Name);
                 // Download failures, timeouts and updater exceptions also exit 0, so only the
                 // result file shows OFFLINE_SAFE and the exception type name.
                 return 0;
