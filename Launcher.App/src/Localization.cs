@@ -76,8 +76,8 @@ public static class Localization
         Current = string.Equals(language, "Eng", StringComparison.OrdinalIgnoreCase)
             ? "Eng"
             : string.Equals(language, "Spn", StringComparison.OrdinalIgnoreCase) ? "Spn" : "Por";
-        var resources = Application.Current;
-        if (resources is null)
+        var app = Application.Current;
+        if (app is null)
         {
             return;
         }
@@ -87,7 +87,7 @@ public static class Localization
         // still shows its braces wherever it is read directly.
         foreach (var pair in Texts)
         {
-            resources.Resources[pair.Key] = pair.Value[Index];
+            app.Resources[pair.Key] = pair.Value[Index];
         }
     }
 
