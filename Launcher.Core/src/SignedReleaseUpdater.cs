@@ -239,7 +239,7 @@ public static class SignedReleaseUpdater
         bool OptionalMissing(ManifestFile f) =>
             isClientRelease && ClientIntegrity.IsOptional(f.path) && !File.Exists(Path.Combine(clientDir, f.path));
 
-        var staged = 0;
+        var placed = 0;
         // With nothing to fetch, a CLIENT release is still recorded, so the record follows the
         // manifest even when no bytes change.
         if (needed.Count == 0)
@@ -269,7 +269,7 @@ public static class SignedReleaseUpdater
                     skippedOptional.Add(f);
                 }
             }
-            catch (Exception dl) when ((IsFileRefusal(dl) || dl is System.Net.Http.HttpRequestException) && OptionalMissing(f))
+            catch (Exception ex) when ((IsFileRefusal(ex) || ex is System.Net.Http.HttpRequestException) && OptionalMissing(f))
             {
                 // Optional file unavailable (AV-locked staging path / companion missing from the
                 // release): skip it and keep updating the required files.
@@ -356,9 +356,9 @@ public static class SignedReleaseUpdater
                     // it in place for a later resume.
                     File.Copy(stagePart, dest, overwrite: true);
                     File.Delete(stagePart);
-                    staged++;
+                    placed++;
                 }
-                catch (Exception place) when (IsFileRefusal(place) && optionalNow)
+                catch (Exception ex) when (IsFileRefusal(ex) && optionalNow)
                 {
                     // Optional companion could not be placed right now; required files still deploy in full.
                 }
@@ -380,9 +380,9 @@ public static class SignedReleaseUpdater
                 Directory.Delete(stage, true);
             }
             catch { }
-            // If every needed file was an optional one that could not be placed, staged stays 0
+            // If every needed file was an optional one that could not be placed, placed stays 0
             // and the result is UP_TO_DATE.
-            return staged == 0 ? "UP_TO_DATE" : "UPDATED:" + staged;
+            return placed == 0 ? "UP_TO_DATE" : "UPDATED:" + placed;
         }
         catch
         {
