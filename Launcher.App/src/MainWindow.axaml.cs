@@ -100,7 +100,7 @@ public partial class MainWindow : Window
     private async Task CheckSignedUpdatesAsync()
     {
         // The manifest address comes from UpdateEndpoint, given an optional environment override.
-        string? manifest = UpdateEndpoint.Resolve(
+        string manifest = UpdateEndpoint.Resolve(
             Environment.GetEnvironmentVariable("DALNEMEX_MANIFEST_URL"));
         try
         {
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
             string curVer = File.Exists(vf) ? File.ReadAllText(vf).Trim() : appVer;
 
             // Pinned release-signing public key.
-            string json = await Http.GetStringAsync(manifest!);
+            string json = await Http.GetStringAsync(manifest);
             // RSA public key in .NET XML form, handed to the updater together with the downloaded
             // manifest JSON and the current version.
             const string pinnedPubkey =
