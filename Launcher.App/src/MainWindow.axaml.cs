@@ -122,8 +122,8 @@ public partial class MainWindow : Window
             // launcher's own version when the file is absent.
             string curVer = File.Exists(vf) ? File.ReadAllText(vf).Trim() : appVer;
 
-            // Pinned release-signing public key.
             string json = await Http.GetStringAsync(manifest);
+            // Pinned release-signing public key.
             // RSA public key in .NET XML form, handed to the updater together with the downloaded
             // manifest JSON and the current version.
             const string pinnedPubkey =
