@@ -1,3 +1,6 @@
+/*
+ * The files one manifest still needs downloaded, with their total size in bytes.
+ */
 namespace Launcher.Core;
 
 /// <summary>
